@@ -1,4 +1,3 @@
-using AcPv.Download.Media;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;

@@ -1,5 +1,3 @@
-using AcPv.Download.Media;
-using Aria2c.Json;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -1,4 +1,3 @@
-using AcPv.Download.Media;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using System;

@@ -133,6 +133,8 @@ namespace AcFun_Mg
                 info.RedirectStandardOutput = false;
                 info.RedirectStandardError = false;
                 aria2cProcess = Process.Start(info);
+                // -D: aria2c returns once it runs as a daemon, and callers use the service right after Load
+                aria2cProcess.WaitForExit();
             }
             catch (Exception e)
             {
@@ -263,13 +265,13 @@ namespace AcFun_Mg
                             ErrorCode = errorCode,
                             ErrorMessage = errorMessage,
                             Status = (
-                                strStatus == "active" ? Aria2cTaskStatus.ACTIVE :
-                                strStatus == "waiting" ? Aria2cTaskStatus.WAITTING :
-                                strStatus == "paused" ? Aria2cTaskStatus.PAUSED :
-                                strStatus == "error" ? Aria2cTaskStatus.ERROR :
-                                strStatus == "complete" ? Aria2cTaskStatus.COMPLETE :
-                                strStatus == "removed" ? Aria2cTaskStatus.REMOVED :
-                                Aria2cTaskStatus.NOSTATUS
+                                strStatus == "active" ? Aria2cTaskStatus.Active :
+                                strStatus == "waiting" ? Aria2cTaskStatus.Waitting :
+                                strStatus == "paused" ? Aria2cTaskStatus.Paused :
+                                strStatus == "error" ? Aria2cTaskStatus.Error :
+                                strStatus == "complete" ? Aria2cTaskStatus.Complete :
+                                strStatus == "removed" ? Aria2cTaskStatus.Removed :
+                                Aria2cTaskStatus.NoStatus
                             ),
                         };
                     }

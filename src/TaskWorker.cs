@@ -22,7 +22,7 @@ namespace AcFun_Mg
         public string DownloadDirectory { get; set; }
         public string FullName
         {
-            get { return DownloadDirectory + "\\" + Name + "." + Utils.GetVideoFmt(VideoFmt); }
+            get { return Path.Combine(DownloadDirectory, Name + "." + Utils.GetVideoFmt(VideoFmt)); }
         }
         public int AllocatedTask { get; set; }//分配的任务属性
         public long TaskAddTime { get; private set; }//任务添加时间
@@ -49,7 +49,7 @@ namespace AcFun_Mg
         {
             this.Context = context;
             this.FileBody = fileBody;
-            string tmp = downloadDirectory + "\\tmp";
+            string tmp = Path.Combine(downloadDirectory, "tmp");
             if (!Directory.Exists(tmp))
             {
                 Directory.CreateDirectory(tmp);
@@ -158,7 +158,7 @@ namespace AcFun_Mg
                         if (TaskStatus == Aria2cTaskStatus.Complete)
                         {
                             CurrentTaskItem.Clear();
-                            string mergeFileList = ACTempForlder + "\\" + Id + ".txt";
+                            string mergeFileList = Path.Combine(ACTempForlder, Id + ".txt");
                             // The list file is named after Id, so two workers with the same Id
                             // would write the same list file.
                             FileStream fs = File.Create(mergeFileList);
@@ -209,7 +209,7 @@ namespace AcFun_Mg
                             // An empty string from the converter counts as failure.
                             if (convertFile != string.Empty)
                             {
-                                string filename = DownloadDirectory + "\\" + Name + "." + Utils.GetVideoFmt(VideoFmt);
+                                string filename = Path.Combine(DownloadDirectory, Name + "." + Utils.GetVideoFmt(VideoFmt));
                                 // An existing file with the target name is kept and the new output
                                 // is deleted, so a re-run never overwrites an earlier result.
                                 if (!File.Exists(filename))
