@@ -17,19 +17,16 @@ namespace AcFun_Mg
 
         public void DispatcherTask()
         {
-            lock (this)
+            var workers = Context.WorkerMap.Values.Where(item => !item.IsCompleted).ToList();
+            foreach (TaskWorker worker in Context.WorkerMap.Values.Where(item => item.IsCompleted))
             {
-                var workers = Context.WorkerMap.Values.Where(item => !item.IsCompleted).ToList();
-                foreach (TaskWorker worker in Context.WorkerMap.Values.Where(item => item.IsCompleted))
-                {
-                    worker.AllocatedTask = 0;
-                }
-                for (int i = 0; i < workers.Count; i++)
-                {
-                    // 余数分给前面的worker
-                    int share = Context.MaxConcurrentDownloads / workers.Count + (i < Context.MaxConcurrentDownloads % workers.Count ? 1 : 0);
-                    workers[i].AllocatedTask = Math.Max(1, share);
-                }
+                worker.AllocatedTask = 0;
+            }
+            for (int i = 0; i < workers.Count; i++)
+            {
+                // 余数分给前面的worker
+                int share = Context.MaxConcurrentDownloads / workers.Count + (i < Context.MaxConcurrentDownloads % workers.Count ? 1 : 0);
+                workers[i].AllocatedTask = Math.Max(1, share);
             }
         }
     }
