@@ -15,6 +15,8 @@ public class Aria2cFixture : IDisposable
 
     public Aria2cFixture()
     {
+        // a run that failed may have left downloads in the session, which aria2c would restore
+        File.Delete((string)Settings.GetSection("Aria2cSessionPath"));
         Center.Initialize(Settings);
     }
 
@@ -124,7 +126,7 @@ public class DownloadTests
         try
         {
             string gid = Aria2cService.AddUri("service", new[] { (await Playlist(1)).Replace(".m3u8", ".1.ts") },
-                new Dictionary<string, string> { { "dir", Path.Combine(directory, "service") } });
+                new Dictionary<string, string> { { "dir", Directory.CreateTempSubdirectory().FullName } });
             Assert.True(WaitFor(() => StatusOf(gid) == Aria2cTaskStatus.Active));
             Assert.True(Aria2cService.Pause(gid));
             Assert.True(WaitFor(() => StatusOf(gid) == Aria2cTaskStatus.Paused));
