@@ -110,19 +110,18 @@ namespace AcFun_Mg
             {
                 string exeArguments = string.Format(
                     " --enable-rpc " + //开启RPC服务
-                    " --rpc-listen-all=true" + //监听所有网卡
-                    " --rpc-allow-origin-all" + //允许跨域访问
+                    " --rpc-listen-all=false" + //只监听本机
                     " --rpc-listen-port={0}" + //端口
                     " -c -D" + //支持断点续传
                     " --pause" + //以等待挂起模式启动
-                    " --input-file={1}" +//任务列表
-                    " --save-session={2}" + //保存任务列表
+                    " --input-file=\"{1}\"" +//任务列表
+                    " --save-session=\"{2}\"" + //保存任务列表
                     " --max-concurrent-downloads={3}" +
                     " --max-tries={4}" + //重试次数
                     " --connect-timeout={5}" +//链接超时时间
-                    " --dir={6}" +// 默认下载路径
-                    " --max-overall-upload-limit={7}" +//上传速度
-                    " --max-overall-download-limit={8}", //下载速度
+                    " --dir=\"{6}\"" +// 默认下载路径
+                    " --max-overall-upload-limit={7}K" +//上传速度
+                    " --max-overall-download-limit={8}K", //下载速度
                     Aria2cPort, Aria2cSessionPath, Aria2cSessionPath, Aria2cMaxConcurrentDownloads, Aria2cMaxRetry, Aria2cConnectTimeOut, Aria2cDownLoadDirectory, Aria2cUploadSpeed, Aria2cDownloadSpeed
                 );
                 ProcessStartInfo info = new ProcessStartInfo(aria2cEXE, exeArguments);

@@ -122,6 +122,9 @@ public class DownloadTests
     public async Task DrivesTheService()
     {
         Assert.True(Aria2cService.IsRunning());
+        // the service answers this machine alone, and no page of another origin
+        var options = new JsonRpc($"http://localhost:{fixture.Settings.GetSection("Aria2cPort")}/jsonrpc").Call("aria2.getGlobalOption", "")["result"];
+        Assert.Equal(("false", "false"), ((string)options["rpc-listen-all"], (string)options["rpc-allow-origin-all"]));
         LimitSpeed("1K");
         try
         {
