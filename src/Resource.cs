@@ -150,9 +150,9 @@ namespace AcFun_Mg
                 });
             }
             pageNum++;
-            // The page count is read from the pageSize field; paging stops once pageNum exceeds
+            // The page count is read from the totalPage field; paging stops once pageNum exceeds
             // it, so page 1 of 3 fetches pages 2 and 3.
-            if (pageNum <= _result[("pageSize")].Value<int>())
+            if (pageNum <= _result[("totalPage")].Value<int>())
             {
                 await LoadCommentsAsync(pageNum);
             }

@@ -9,7 +9,7 @@ port. WORKDIR/ready appears once it listens."""
 import http.server, json, math, os, ssl, subprocess, sys, urllib.parse
 
 SITE = "www.acfun.cn"
-PAGE_SIZE = 3
+PAGE_SIZE = 2
 port, work = int(sys.argv[1]), sys.argv[2]
 data = json.load(open(os.path.join(os.path.dirname(os.path.abspath(__file__)), "acfun.json"), encoding="utf-8"))
 
@@ -51,7 +51,8 @@ def comments(query):
     items = data["comments"].get(query.get("sourceId", [""])[0], [])
     page = int(query.get("page", ["1"])[0])
     root = [dict(c, floor=i + 1) for i, c in enumerate(items)][(page - 1) * PAGE_SIZE:page * PAGE_SIZE]
-    return {"result": 0, "rootComments": root, "pageSize": math.ceil(len(items) / PAGE_SIZE), "curPage": page}
+    return {"result": 0, "rootComments": root, "pageSize": PAGE_SIZE,
+            "totalPage": math.ceil(len(items) / PAGE_SIZE), "curPage": page}
 
 
 def personal_info(cookie_header):
