@@ -161,7 +161,7 @@ namespace AcFun_Mg
                             string mergeFileList = Path.Combine(ACTempForlder, Id + ".txt");
                             // The list file is named after Id, so two workers with the same Id
                             // would write the same list file.
-                            FileStream fs = File.Create(mergeFileList);
+                            using FileStream fs = File.Create(mergeFileList);
 
                             //创建临时mergefilelist
                             foreach (TaskSubItem item in FileBody.SubFiles.Values)
@@ -169,8 +169,8 @@ namespace AcFun_Mg
                                 string filename = Path.Combine(ACTempForlder, item.Name + "." + item.Ext);
 
                                 // A missing segment aborts the whole merge: the status becomes
-                                // CorrectError, the list file and .ts files are deleted, and Run
-                                // returns before the divider is asked to redistribute.
+                                // CorrectError, the list file and temporary files are deleted, and
+                                // the divider is asked to redistribute before Run returns.
                                 if (!File.Exists(filename))
                                 {
                                     this.ConverteStatus = ConverteStatus.CorrectError;
@@ -181,7 +181,7 @@ namespace AcFun_Mg
                                         // first dot, and that prefix is the wildcard used to
                                         // delete all of this job's temporary files.
                                         var NameHead = this.FileBody.SubFiles.First().Value.Name.Split(".".ToCharArray())[0];
-                                        DeleteTempFiles(NameHead + "*.ts");
+                                        DeleteTempFiles(NameHead + "*.ts", NameHead + "*.aria2");
                                         fs.Close();
                                         if (File.Exists(mergeFileList))
                                         {
@@ -193,6 +193,7 @@ namespace AcFun_Mg
                                     {
                                         Console.WriteLine(e.Message);
                                     }
+                                    Context.Divider.DispatcherTask();
                                     return;
                                 }
                                 string mergeContent = "file '" + filename + "'" + Environment.NewLine;
