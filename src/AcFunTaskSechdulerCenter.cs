@@ -29,8 +29,6 @@ namespace AcFun_Mg
             this.Settings = settings;
             WorkerMap = new ConcurrentDictionary<string, TaskWorker>();
             Divider = new TaskDynamicDivide(this);
-            // maxStandby is read from the same setting as MaxConcurrentDownloads.
-            int maxStandby = (int)settings.GetSection("Aria2cMaxConcurrentDownloads");
             MaxConcurrentDownloads = (int)settings.GetSection("Aria2cMaxConcurrentDownloads");
 
             // 初始化Aria2cService
@@ -88,8 +86,7 @@ namespace AcFun_Mg
             // the return value.
             if(WorkerMap.ContainsKey(workerId))
             {
-                TaskWorker data;
-                return WorkerMap.TryRemove(workerId, out data);
+                return WorkerMap.TryRemove(workerId, out _);
             }
             return false;
         }

@@ -138,7 +138,6 @@ namespace AcFun_Mg
             JToken _result = JObject.Parse(result);
             foreach (JToken item in JArray.Parse(_result[("rootComments")].ToString()))
             {
-                JObject _item = JObject.Parse(item.ToString());
                 comments.Add(new Comment()
                 {
                     Name = item[("userName")].Value<string>(),
