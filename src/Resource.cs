@@ -101,14 +101,14 @@ namespace AcFun_Mg
                             Videos.Add(new VideoInfo
                             {
                                 Url = url,
-                                QualityType = qualityType == "2160p" ? AcFun_Mg.QualityType._2160P : (
-                                qualityType == "1080p60" ? AcFun_Mg.QualityType._1080P60 : (
-                                qualityType == "720p60" ? AcFun_Mg.QualityType._720P60 : (
-                                qualityType == "1080p+" ? AcFun_Mg.QualityType._1080PPlus : (
-                                qualityType == "1080p" ? AcFun_Mg.QualityType._1080P : (
-                                qualityType == "720p" ? AcFun_Mg.QualityType._720P : (
-                                qualityType == "540p" ? AcFun_Mg.QualityType._540P : (
-                                qualityType == "360p" ? AcFun_Mg.QualityType._360P : AcFun_Mg.QualityType._360P))))))),
+                                QualityType = qualityType == "2160p" ? QualityType._2160P : (
+                                qualityType == "1080p60" ? QualityType._1080P60 : (
+                                qualityType == "720p60" ? QualityType._720P60 : (
+                                qualityType == "1080p+" ? QualityType._1080PPlus : (
+                                qualityType == "1080p" ? QualityType._1080P : (
+                                qualityType == "720p" ? QualityType._720P : (
+                                qualityType == "540p" ? QualityType._540P : (
+                                qualityType == "360p" ? QualityType._360P : QualityType._360P))))))),
                                 QualityLabel = qualityLabel
                             });
                         }
@@ -128,7 +128,7 @@ namespace AcFun_Mg
             // Milliseconds since 1970 measured from local time, used as a cache-busting parameter.
             string timeStamp =
                 Convert.ToInt64((DateTime.Now - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalMilliseconds).ToString();
-            string url = $"https://www.acfun.cn/rest/pc-direct/comment/list?sourceId={srcId.ToString()}&sourceType=3&page={pageNum}&pivotCommentId=&newPivotCommentId=&t={timeStamp}&supportZtEmot=true";
+            string url = $"https://www.acfun.cn/rest/pc-direct/comment/list?sourceId={srcId}&sourceType=3&page={pageNum}&pivotCommentId=&newPivotCommentId=&t={timeStamp}&supportZtEmot=true";
             // Only an empty response is reported as failure.
             string result = await Utils.GetAsync(url, new Dictionary<string, string>() { { "Host", "www.acfun.cn" } });
             if (result == "")
@@ -136,22 +136,22 @@ namespace AcFun_Mg
                 return false;
             }
             JToken _result = JObject.Parse(result);
-            foreach (JToken item in JArray.Parse(_result[("rootComments")].ToString()))
+            foreach (JToken item in JArray.Parse(_result["rootComments"].ToString()))
             {
                 comments.Add(new Comment()
                 {
-                    Name = item[("userName")].Value<string>(),
-                    PublishDate = item[("postDate")].Value<string>(),
-                    Content = item[("content")].Value<string>(),
-                    FromDevice = item[("deviceModel")].Value<string>(),
-                    Floor = item[("floor")].Value<int>(),
-                    Id = item[("userId")].Value<string>()
+                    Name = item["userName"].Value<string>(),
+                    PublishDate = item["postDate"].Value<string>(),
+                    Content = item["content"].Value<string>(),
+                    FromDevice = item["deviceModel"].Value<string>(),
+                    Floor = item["floor"].Value<int>(),
+                    Id = item["userId"].Value<string>()
                 });
             }
             pageNum++;
             // The page count is read from the totalPage field; paging stops once pageNum exceeds
             // it, so page 1 of 3 fetches pages 2 and 3.
-            if (pageNum <= _result[("totalPage")].Value<int>())
+            if (pageNum <= _result["totalPage"].Value<int>())
             {
                 await LoadCommentsAsync(pageNum);
             }

@@ -407,7 +407,7 @@ namespace AcFun_Mg
                 // ToDictionary throws on duplicate or null Gid values; the catch below does not
                 // cover this call.
                 Dictionary<string, TaskSubItem> gidItemMap = CurrentTaskItem.ToDictionary(item => item.Gid, item => item);
-                string[] gidArr = gidItemMap.Keys.ToArray<string>();
+                string[] gidArr = gidItemMap.Keys.ToArray();
                 if (gidArr.Length > 0)
                 {
                     try
