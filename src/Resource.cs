@@ -127,7 +127,7 @@ namespace AcFun_Mg
         public virtual async Task<bool> LoadCommentsAsync(int pageNum=1) {
             // Milliseconds since 1970 measured from local time, used as a cache-busting parameter.
             string timeStamp =
-                Convert.ToInt64((DateTime.Now - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalMilliseconds).ToString();
+                Convert.ToInt64((DateTime.Now - DateTime.UnixEpoch).TotalMilliseconds).ToString();
             string url = $"https://www.acfun.cn/rest/pc-direct/comment/list?sourceId={srcId}&sourceType=3&page={pageNum}&pivotCommentId=&newPivotCommentId=&t={timeStamp}&supportZtEmot=true";
             // Only an empty response is reported as failure.
             string result = await Utils.GetAsync(url, new Dictionary<string, string>() { { "Host", "www.acfun.cn" } });

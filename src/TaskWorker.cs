@@ -40,7 +40,7 @@ namespace AcFun_Mg
             this.Priority = priority;
             this.VideoFmt = videoFmt;
             this.ConverteStatus = ConverteStatus.Incorrected;
-            this.TaskAddTime = (Int64)(DateTime.Now - new DateTime(1970, 1, 1, 0, 0, 0, 0)).TotalSeconds;
+            this.TaskAddTime = (Int64)(DateTime.Now - DateTime.UnixEpoch).TotalSeconds;
         }
         public TaskWorker(string name, string taskId, string downloadDirectory,
                             AcFunTaskSechdulerCenter context, TaskItem fileBody,
