@@ -214,7 +214,7 @@ namespace AcFun_Mg
             JArray multicallParams = new JArray();
             foreach (string gid in gids)
             {
-                JObject tmpObject = JObject.FromObject(new Dictionary<string, object[]>() {
+                JObject tellStatusCall = JObject.FromObject(new Dictionary<string, object[]>() {
                   { "params",new object[]{
                       gid,
                       new string[]{
@@ -231,8 +231,8 @@ namespace AcFun_Mg
                       }
                   }}
                 });
-                tmpObject["methodName"] = "aria2.tellStatus";
-                multicallParams.Add(tmpObject);
+                tellStatusCall["methodName"] = "aria2.tellStatus";
+                multicallParams.Add(tellStatusCall);
             }
             JObject jObject = rpc.Call("system.multicall", id, new object[] { multicallParams });
             if (jObject != null)

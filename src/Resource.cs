@@ -91,8 +91,8 @@ namespace AcFun_Mg
                     {
                         // The play data is itself a JSON string inside the page JSON, so it is
                         // parsed a second time; only the first adaptation set is read.
-                        JObject temp = JObject.Parse(_result["currentVideoInfo"]["ksPlayJson"].ToString());
-                        JArray videos = temp["adaptationSet"][0]["representation"].Value<JArray>();
+                        JObject playJson = JObject.Parse(_result["currentVideoInfo"]["ksPlayJson"].ToString());
+                        JArray videos = playJson["adaptationSet"][0]["representation"].Value<JArray>();
                         foreach (JObject item in videos.Children())
                         {
                             string qualityLabel = item.GetValue("qualityLabel").Value<string>();
@@ -161,8 +161,8 @@ namespace AcFun_Mg
         /// Picks num commenter names at random, weighted by how many comments each posted.
         /// </summary>
         public IList<string> DrawLottery(int num, bool repeat=false) {
-            List<string> ls = new List<string>();
-            Random ram = new Random();
+            List<string> winners = new List<string>();
+            Random random = new Random();
             if (!repeat && num > 0)
             {
                 // Without repeats, the count is capped at the number of distinct names, since
@@ -171,23 +171,23 @@ namespace AcFun_Mg
             }
             while (num > 0) {
                 // With no comments, Next(0, 0) returns 0 and the index fails when num is positive.
-                int pos = ram.Next(0, comments.Count);
+                int pos = random.Next(0, comments.Count);
                 string name = comments[pos].Name;
-                if (ls.Contains(name))
+                if (winners.Contains(name))
                 {
                     if (repeat)
                     {
-                        ls.Add(name);
+                        winners.Add(name);
                     }
                     else {
                         // A duplicate draw is retried without counting down num.
                         continue;
                     }
                 }
-                else { ls.Add(name); }
+                else { winners.Add(name); }
                 num--;
             }
-            return ls;
+            return winners;
         }
         public static Resource CreateMediaSource(string url)
         {

@@ -145,8 +145,8 @@ namespace AcFun_Mg
             {
                 // AllocatedTask is read once per pass into a local, so a change made by the
                 // divider is seen only on the next pass.
-                int at = this.AllocatedTask;//可分配任务数
-                if (at > 0)
+                int allocated = this.AllocatedTask;//可分配任务数
+                if (allocated > 0)
                 {
                     stopFlag.WaitOne();
                     Update();
@@ -255,7 +255,7 @@ namespace AcFun_Mg
                         CurrentTaskItem.Clear();
                         // Adds at most AllocatedTask segments per batch and stops early when the
                         // queue runs out.
-                        while (at > 0 && queue.Count > 0)
+                        while (allocated > 0 && queue.Count > 0)
                         {
                             try
                             {
@@ -270,7 +270,7 @@ namespace AcFun_Mg
                                 subitem.Gid = gid;
                                 CurrentTaskItem.Add(subitem);
 
-                                at -= 1;
+                                allocated -= 1;
                                 Update();
                                 Thread.Sleep(delay);
                             }
