@@ -72,15 +72,16 @@ public class DownloadTests
         TaskGlobalStat globalStat = new TaskGlobalStat("stat", 200, fixture.Center);
         TaskSatusUpdater updater = new TaskSatusUpdater("updater", 200, fixture.Center);
         globalStat.GlobalStatEventHandle += (sender, stat) => stats.Add(stat);
-        int emitted = 0;
-        fixture.Center.TaskEvtEmit += (sender, w) => emitted++;
+        // the worker tells of the merge only after it has deleted the segments
+        bool merged = false;
+        fixture.Center.TaskEvtEmit += (sender, w) => merged |= w.ConverteStatus == ConverteStatus.Corrected;
         globalStat.Start();
         updater.Start();
         worker.Start();
-        Assert.True(WaitFor(() => worker.ConverteStatus == ConverteStatus.Corrected, 60));
+        Assert.True(WaitFor(() => merged, 60));
         globalStat.Stop();
         updater.Stop();
-        Assert.True(emitted > 0 && stats.Count > 0 && stats.All(s => s != null));
+        Assert.True(stats.Count > 0 && stats.All(s => s != null));
         Assert.Equal((Aria2cTaskStatus.Complete, 3), (worker.TaskStatus, worker.CompleteFileCount));
         Assert.True(worker.CompletedLength > 0 && worker.CompletedLength == worker.FileBody.TotalLength);
         Assert.True(new FileInfo(worker.FullName).Length > 0);
