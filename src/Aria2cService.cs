@@ -243,7 +243,6 @@ namespace AcFun_Mg
                     Aria2cTask[] aria2cTasks = new Aria2cTask[array.Count];
                     for (int i = 0; i < aria2cTasks.Length; ++i)
                     {
-                        Aria2cTaskStatus status;
                         string strStatus = array[i][0].Value<JObject>().GetValue("status").Value<string>();
                         int errorCode = 0;
                         string errorMessage = "";
